@@ -86,7 +86,7 @@ namespace MWO_Setup
             {
                 foreach (string file in Directory.GetFiles(Directory.GetCurrentDirectory()))
                 {
-                    if (file.Contains("speed.exe")) // Found speed.exe at path
+                    if (System.IO.Path.GetFileName(file) == "speed.exe") // Found speed.exe at path
                     {
                         folderPath.Text = Directory.GetCurrentDirectory();
                     }
@@ -120,9 +120,7 @@ namespace MWO_Setup
 
                 foreach (var file in files)
                 {
-                    // Contains matches anywhere in the full path, so a folder name holding
-                    // "speed.exe" also matches.
-                    if (file.Contains("speed.exe"))
+                    if (System.IO.Path.GetFileName(file) == "speed.exe")
                     {
                         found = true;
                         SetTitles("STAGE 3", "- DOWNLOADING");
@@ -231,14 +229,12 @@ namespace MWO_Setup
         public static void DirectoryCopy(string sourceDirPath, string destDirName, bool isCopySubDirs)
         {
             DirectoryInfo sourceDir = new DirectoryInfo(sourceDirPath);
-            // Runs before the Exists check, so a missing source throws from here rather than the
-            // DirectoryNotFoundException below.
-            DirectoryInfo[] subDirs = sourceDir.GetDirectories();
 
             if (!sourceDir.Exists)
             {
                 throw new DirectoryNotFoundException("Source directory does not exist or could not be found: " + sourceDirPath);
             }
+            DirectoryInfo[] subDirs = sourceDir.GetDirectories();
             destDirName = System.IO.Path.Combine(Directory.GetParent(sourceDir.FullName).FullName, destDirName);
             if (!Directory.Exists(destDirName))
             {
@@ -364,11 +360,7 @@ namespace MWO_Setup
                 }));
             }
         }
-        /// <summary>
-        /// Sets the flag before the error; the polling thread may wake between the two writes and
-        /// read a stale error value.
-        /// </summary>
-        private void z_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { IsZipD = true; downloadError = e.Error; }
+        private void z_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { downloadError = e.Error; IsZipD = true; }
         private void z_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
@@ -376,7 +368,7 @@ namespace MWO_Setup
                 progress.Value = e.ProgressPercentage;
             }));
         }
-        private void dll_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { IsDllD = true; downloadError = e.Error; }
+        private void dll_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { downloadError = e.Error; IsDllD = true; }
         private void dll_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e) { }
         /// <summary>
         /// The launchMWO argument only selects success or failure; on success the default finish
