@@ -282,22 +282,22 @@ namespace MWO_Setup
                     throw new Exception("Test exception");
                 }
 
-                ZipFile zip = new ZipFile("MWO-Latest.zip");
-                string extractRoot = System.IO.Path.GetFullPath("MWO-Latest\\");
-                // Every entry is checked before anything is written, so an archive with a path
-                // escaping the extraction folder writes nothing.
-                foreach (ZipEntry entry in zip)
+                using (ZipFile zip = new ZipFile("MWO-Latest.zip"))
                 {
-                    string target = System.IO.Path.GetFullPath(System.IO.Path.Combine(extractRoot, entry.FileName));
-                    // Full paths are compared case-insensitively, as Windows paths are.
-                    if (!target.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                    string extractRoot = System.IO.Path.GetFullPath("MWO-Latest\\");
+                    // Every entry is checked before anything is written, so an archive with a path
+                    // escaping the extraction folder writes nothing.
+                    foreach (ZipEntry entry in zip)
                     {
-                        zip.Dispose();
-                        throw new IOException("Archive entry is outside the target folder: " + entry.FileName);
+                        string target = System.IO.Path.GetFullPath(System.IO.Path.Combine(extractRoot, entry.FileName));
+                        // Full paths are compared case-insensitively, as Windows paths are.
+                        if (!target.StartsWith(extractRoot, StringComparison.OrdinalIgnoreCase))
+                        {
+                            throw new IOException("Archive entry is outside the target folder: " + entry.FileName);
+                        }
                     }
+                    zip.ExtractAll("MWO-Latest\\");
                 }
-                zip.ExtractAll("MWO-Latest\\");
-                zip.Dispose();
 
 
                 // Running game and client processes are killed before copying, since their files
