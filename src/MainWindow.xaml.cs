@@ -454,32 +454,32 @@ namespace MWO_Setup
             }
         }
 
-        private void CloseHelp_Copy_Click(object sender, RoutedEventArgs e)
+        private void discordCommunity_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://chat.example/community");
         }
 
-        private void CloseHelp_Copy1_Click(object sender, RoutedEventArgs e)
+        private void discordSupport_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://chat.example/support");
         }
 
-        private void CloseHelp_Copy2_Click(object sender, RoutedEventArgs e)
+        private void gitHub_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://code.example/mw-online");
         }
 
-        private void CloseHelp_Copy3_Click(object sender, RoutedEventArgs e)
+        private void youTubeChannelOne_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://video.example/channel-one");
         }
 
-        private void CloseHelp_Copy5_Click(object sender, RoutedEventArgs e)
+        private void youTubeChannelThree_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://video.example/channel-three");
         }
 
-        private void CloseHelp_Copy4_Click(object sender, RoutedEventArgs e)
+        private void youTubeChannelTwo_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("https://video.example/channel-two");
         }
