@@ -16,7 +16,7 @@ namespace MWO_Setup
     }
     public partial class App : Application
     {
-        private void Application_Startup_1(object sender, StartupEventArgs e)
+        private void Application_Startup(object sender, StartupEventArgs e)
         {
             AppConfig.args = e.Args;
             foreach (string arg in AppConfig.args)

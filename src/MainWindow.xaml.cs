@@ -53,12 +53,12 @@ namespace MWO_Setup
             grid.Visibility = Visibility.Visible;
         }
 
-        private void Label_MouseLeftButtonUp_1(object sender, MouseButtonEventArgs e) // Help
+        private void HelpLabel_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             HelpPage.Visibility = Visibility.Visible;
         }
 
-        private void Label_MouseLeftButtonUp_2(object sender, MouseButtonEventArgs e) // About
+        private void AboutLabel_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             AboutPage.Visibility = Visibility.Visible;
         }
@@ -68,7 +68,7 @@ namespace MWO_Setup
             Environment.Exit(0);
         }
 
-        private void Border_MouseLeftButtonDown_1(object sender, MouseButtonEventArgs e)
+        private void DragBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             this.DragMove();
         }
@@ -97,7 +97,7 @@ namespace MWO_Setup
             }
         }
 
-        private void backBtn1_Click(object sender, RoutedEventArgs e)
+        private void backBtn_Click(object sender, RoutedEventArgs e)
         {
             SetTitles("STAGE 1", "- WELCOME");
             SetActiveGrid(GridStep1);
@@ -436,7 +436,7 @@ namespace MWO_Setup
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void browseBtn_Click(object sender, RoutedEventArgs e)
         {
             try
             {
