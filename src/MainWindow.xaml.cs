@@ -19,8 +19,8 @@ namespace MWO_Setup
     public partial class MainWindow : Window
     {
         private string folder;
-        private bool IsDllD;
-        private bool IsZipD;
+        private bool IsDllDone;
+        private bool IsZipDone;
         private Exception downloadError;
         private bool FinishOk = true;
         public MainWindow()
@@ -162,21 +162,21 @@ namespace MWO_Setup
         {
             try
             {
-                WebClient downloader = new WebClient();
-                downloader.DownloadProgressChanged += new DownloadProgressChangedEventHandler(dll_DownloadProgressChanged);
-                downloader.DownloadFileCompleted += new AsyncCompletedEventHandler(dll_DownloadFileCompleted);
+                WebClient dllDownloader = new WebClient();
+                dllDownloader.DownloadProgressChanged += new DownloadProgressChangedEventHandler(dll_DownloadProgressChanged);
+                dllDownloader.DownloadFileCompleted += new AsyncCompletedEventHandler(dll_DownloadFileCompleted);
 
                 // Relative target paths resolve against the working directory, not the game
                 // folder.
-                downloader.DownloadFileAsync(new Uri("https://downloads.example/Ionic.Zip.dll"), "Ionic.Zip.dll");
+                dllDownloader.DownloadFileAsync(new Uri("https://downloads.example/Ionic.Zip.dll"), "Ionic.Zip.dll");
 
                 // Polls once per second until the completion handler sets the flag; if the handler
                 // never fires, this loop never ends.
-                while (!IsDllD)
+                while (!IsDllDone)
                 {
                     Thread.Sleep(1000);
                 }
-                downloader.Dispose();
+                dllDownloader.Dispose();
                 // The completion handlers copy e.Error here, so a failed or cancelled download is
                 // caught before moving on.
                 if (downloadError != null)
@@ -188,17 +188,17 @@ namespace MWO_Setup
                     }));
                     return;
                 }
-                WebClient downloader2 = new WebClient();
-                downloader2.DownloadProgressChanged += new DownloadProgressChangedEventHandler(z_DownloadProgressChanged);
-                downloader2.DownloadFileCompleted += new AsyncCompletedEventHandler(z_DownloadFileCompleted);
+                WebClient zipDownloader = new WebClient();
+                zipDownloader.DownloadProgressChanged += new DownloadProgressChangedEventHandler(zip_DownloadProgressChanged);
+                zipDownloader.DownloadFileCompleted += new AsyncCompletedEventHandler(zip_DownloadFileCompleted);
 
-                downloader2.DownloadFileAsync(new Uri("https://downloads.example/mwo-latest.zip"), "MWO-Latest.zip");
+                zipDownloader.DownloadFileAsync(new Uri("https://downloads.example/mwo-latest.zip"), "MWO-Latest.zip");
 
-                while (!IsZipD)
+                while (!IsZipDone)
                 {
                     Thread.Sleep(1000);
                 }
-                downloader2.Dispose();
+                zipDownloader.Dispose();
                 if (downloadError != null)
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
@@ -360,15 +360,15 @@ namespace MWO_Setup
                 }));
             }
         }
-        private void z_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { downloadError = e.Error; IsZipD = true; }
-        private void z_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
+        private void zip_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { downloadError = e.Error; IsZipDone = true; }
+        private void zip_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
             {
                 progress.Value = e.ProgressPercentage;
             }));
         }
-        private void dll_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { downloadError = e.Error; IsDllD = true; }
+        private void dll_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e) { downloadError = e.Error; IsDllDone = true; }
         private void dll_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e) { }
         /// <summary>
         /// The launchMWO argument only selects success or failure; on success the default finish
