@@ -9,7 +9,7 @@ namespace MWO_Setup
     /// <summary>
     /// Process-wide settings filled from the command line at startup and read by MainWindow.
     /// </summary>
-    public static class AppConfig // Config
+    public static class AppConfig
     {
         public static string[] args = new string[] {};
         public static bool hide = false;
